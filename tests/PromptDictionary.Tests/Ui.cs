@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using PromptDictionary;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PromptDictionary.Tests
+{
+    /// <summary>テストから本物の PromptDictForm を開いて操作するための手伝い。</summary>
+    internal static class Ui
+    {
+        public static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
+
+        /// <summary>データを消してから、Program と同じように窓を開く。辞書は一時フォルダ。</summary>
+        public static PromptDictForm Open(string dictJson = null, bool keepSettings = false)
+        {
+            foreach (var f in new[] { "memo.json", keepSettings ? null : "dict_window.json" })
+                if (f != null) File.Delete(Path.Combine(BaseDir, f));
+            if (Directory.Exists(Path.Combine(BaseDir, "memo_images")))
+                Directory.Delete(Path.Combine(BaseDir, "memo_images"), true);
+            string dir = Path.Combine(Path.GetTempPath(), "pdtest_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, "dictionary.json");
+            if (dictJson != null) File.WriteAllText(path, dictJson);
+            var form = new PromptDictForm(path);
+            form.ShowStandalone();
+            Pump(300);
+            return form;
+        }
+
+        /// <summary>バッファを空にして閉じる（受信口も放す）。</summary>
+        public static void Close(PromptDictForm form)
+        {
+            if (form.IsDisposed) return;
+            Field<TextBox>(form, "_txtBuffer").Clear();
+            form.Close();
+            Pump(100);
+        }
+
+        public static void Pump(int ms = 50)
+        {
+            var end = DateTime.Now.AddMilliseconds(ms);
+            do { Application.DoEvents(); Thread.Sleep(5); } while (DateTime.Now < end);
+        }
+
+        /// <summary>条件が満ちるまで待つ（受信スレッドなど）。</summary>
+        public static void WaitFor(Func<bool> cond, int ms = 5000)
+        {
+            var end = DateTime.Now.AddMilliseconds(ms);
+            while (!cond() && DateTime.Now < end) Pump(20);
+        }
+
+        public static T Field<T>(object o, string name)
+        {
+            for (var t = o.GetType(); t != null; t = t.BaseType)
+            {
+                var f = t.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+                if (f != null) return (T)f.GetValue(o);
+            }
+            throw new MissingFieldException(name);
+        }
+
+        public static object Call(object o, string name, params object[] args)
+        {
+            var m = o.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
+                .First(x => x.Name == name && x.GetParameters().Length == args.Length);
+            return m.Invoke(o, args);
+        }
+
+        public static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls)
+            {
+                yield return c;
+                foreach (var cc in All(c)) yield return cc;
+            }
+        }
+
+        public static T Find<T>(Control root, string text) where T : Control =>
+            All(root).OfType<T>().First(c => c.Text == text);
+
+        public static void Click(Control root, string text) => Find<Button>(root, text).PerformClick();
+
+        /// <summary>キーを押したことにする（KeyDown を起こす）。</summary>
+        public static void Key(Control c, Keys keys)
+        {
+            var m = typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance);
+            m.Invoke(c, new object[] { new KeyEventArgs(keys) });
+        }
+
+        /// <summary>
+        /// 次に開く窓（ダイアログ・メッセージボックス）に、タイマーから答える。
+        /// match に合う窓が見えたら一度だけ act を呼ぶ。
+        /// </summary>
+        public static void When(Func<Form, bool> match, Action<Form> act)
+        {
+            var t = new System.Windows.Forms.Timer { Interval = 50 };
+            t.Tick += (s, e) =>
+            {
+                var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && match(x));
+                if (f == null) return;
+                t.Stop(); t.Dispose();
+                act(f);
+            };
+            t.Start();
+        }
+
+        public static void When(string title, Action<Form> act) => When(f => f.Text.StartsWith(title), act);
+
+        /// <summary>メッセージボックスなどに、その結果で答えて閉じる。</summary>
+        public static void Answer(string title, DialogResult r, List<string> seen = null) =>
+            When(title, f =>
+            {
+                // Mono のメッセージボックスは本文をコントロールに持たず、フィールドに持つ
+                var text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                seen?.Add(text != null ? (string)text.GetValue(f) : string.Join("\n", All(f).Select(c => c.Text)));
+                f.DialogResult = r;
+            });
+    }
+}
