@@ -2,7 +2,11 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -61,6 +65,43 @@ namespace PromptDictionary.Tests
                 m = Message.Create(buffer.Handle, 0x020A, (IntPtr)(-120 << 16), IntPtr.Zero);
                 Assert.False(Application.FilterMessage(ref m));
                 Assert.Equal(240, -scroll.AutoScrollPosition.Y);
+            }
+            finally { Ui.Close(form); }
+        }
+
+        // 12. ▶ 送信：SDWF が聞いていれば枠で送って空にする。いなければクリップボードへ
+        [Fact]
+        public void Send_ToListeningSdwf_ElseToClipboard()
+        {
+            var form = Ui.Open();
+            try
+            {
+                var buffer = Ui.Field<TextBox>(form, "_txtBuffer");
+                var send = Ui.Field<Button>(form, "_btnSend");
+                var sdwf = new TcpListener(IPAddress.Loopback, 51888);
+                sdwf.Start();
+                var got = Task.Run(() =>
+                {
+                    using (var c = sdwf.AcceptTcpClient())
+                    using (var r = new BinaryReader(c.GetStream()))
+                    {
+                        string magic = Encoding.ASCII.GetString(r.ReadBytes(4));
+                        return magic + "|" + Encoding.UTF8.GetString(r.ReadBytes(r.ReadInt32()));
+                    }
+                });
+                buffer.Text = "1girl, smile";
+                send.PerformClick();
+                Ui.WaitFor(() => got.IsCompleted && buffer.Text == "");
+                sdwf.Stop();
+                Assert.Equal("SDWD|1girl, smile", got.Result);
+                Assert.Equal("", buffer.Text);
+                Assert.Equal("✔ SDWFへ送信", send.Text);
+
+                buffer.Text = "masterpiece, 夕焼け";
+                Ui.Key(form, Keys.Control | Keys.Return);
+                Ui.WaitFor(() => buffer.Text == "");
+                Assert.Equal("📋 コピーしました", send.Text);
+                Assert.Equal("masterpiece, 夕焼け", Clipboard.GetText());
             }
             finally { Ui.Close(form); }
         }
