@@ -17,6 +17,9 @@ namespace PromptDictionary.Tests
     {
         public static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
 
+        // テストのスレッドは画面を回し続けるので、非同期の続き（送信の接続など）が待たされないようにする
+        static Ui() { ThreadPool.SetMinThreads(8, 8); }
+
         /// <summary>データを消してから、Program と同じように窓を開く。辞書は一時フォルダ。</summary>
         public static PromptDictForm Open(string dictJson = null, bool keepSettings = false)
         {
@@ -42,6 +45,30 @@ namespace PromptDictionary.Tests
             form.Close();
             Pump(100);
         }
+
+        /// <summary>分類2つ・5語の辞書（タグ・メモつき）</summary>
+        public const string TwoCategories = @"{""Categories"":[
+            {""Name"":""表情"",""Entries"":[{""Label"":""笑顔"",""Value"":""smile"",""Tags"":[""顔""]},{""Label"":""照れ"",""Value"":""blush""}]},
+            {""Name"":""髪"",""Entries"":[{""Label"":""赤髪"",""Value"":""red hair"",""Tags"":[""色"",""顔""]},
+                {""Label"":""青髪"",""Value"":""blue hair"",""Note"":""空色"",""Tags"":[""色""]},{""Label"":""長髪"",""Value"":""long hair""}]}],
+            ""CommaMode"":""after""}";
+
+        /// <summary>ツリーでその名前の項目を選ぶ</summary>
+        public static TreeNode Select(PromptDictForm form, string text)
+        {
+            var tree = Field<TreeView>(form, "_tree");
+            tree.SelectedNode = tree.Nodes.Cast<TreeNode>().First(n => n.Text == text);
+            Pump();
+            return tree.SelectedNode;
+        }
+
+        /// <summary>単語一覧に出ているボタン・パネルの文字</summary>
+        public static string[] Words(PromptDictForm form) =>
+            All(Field<FlowLayoutPanel>(form, "_wordPanel")).Where(c => c is Button || c is Label)
+                .Select(c => c.Text).ToArray();
+
+        public static DictionaryData Saved(PromptDictForm form) =>
+            Newtonsoft.Json.JsonConvert.DeserializeObject<DictionaryData>(File.ReadAllText(Field<string>(form, "_dictPath")));
 
         public static void Pump(int ms = 50)
         {
@@ -113,9 +140,9 @@ namespace PromptDictionary.Tests
 
         public static void When(string title, Action<Form> act) => When(f => f.Text.StartsWith(title), act);
 
-        /// <summary>メッセージボックスなどに、その結果で答えて閉じる。</summary>
+        /// <summary>次のメッセージボックスに、その結果で答えて閉じる。seen には本文を入れる。</summary>
         public static void Answer(string title, DialogResult r, List<string> seen = null) =>
-            When(title, f =>
+            When(f => f.GetType().Name == "MessageBoxForm" && f.Text.StartsWith(title), f =>
             {
                 // Mono のメッセージボックスは本文をコントロールに持たず、フィールドに持つ
                 var text = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);

@@ -977,7 +977,7 @@ namespace PromptDictionary
             int lineStart = cursor;
             while (lineStart > 0 && buf[lineStart - 1] != ',' && buf[lineStart - 1] != '\n') lineStart--;
             int lineEnd = cursor;
-            while (lineEnd < buf.Length && buf[lineEnd] != ',' && buf[lineEnd] != '\n') lineEnd++;
+            while (lineEnd < buf.Length && buf[lineEnd] != ',' && buf[lineEnd] != '\r' && buf[lineEnd] != '\n') lineEnd++;
 
             string currentLine = buf.Substring(lineStart, lineEnd - lineStart);
             string trimmed = currentLine.Trim();
