@@ -228,5 +228,214 @@ namespace PromptDictionary.Tests
             }
             finally { Ui.Close(form); }
         }
+
+        // 6. ✏ 編集：× で消す、クリックで編集（分類の移動）、ドラッグで並べ替え、分類の追加・名称変更・削除
+        [Fact]
+        public void EditMode_WordsAndCategoryBar()
+        {
+            var form = Ui.Open(Ui.TwoCategories);
+            try
+            {
+                Ui.Click(form, "✏ 編集");
+                var words = Ui.Field<FlowLayoutPanel>(form, "_wordPanel");
+                Func<string, Panel> panelOf = label => Ui.All(words).OfType<Panel>().First(p => (p.Tag as DictEntry)?.Label == label);
+                panelOf("照れ").Controls.OfType<Button>().Single().PerformClick();
+                Ui.When("単語編集", dlg =>
+                {
+                    Ui.All(dlg).OfType<TextBox>().First().Text = "笑顔2";
+                    Ui.All(dlg).OfType<ComboBox>().First().SelectedIndex = 1;
+                    Ui.Click(dlg, "OK");
+                });
+                Ui.Raise(panelOf("笑顔").Controls.OfType<Label>().Single(), "OnClick", EventArgs.Empty);
+                var saved = Ui.Saved(form);
+                Assert.Empty(saved.Categories[0].Entries);
+                Assert.Equal("笑顔2", saved.Categories[1].Entries[3].Label);
+
+                Ui.Select(form, "髪");
+                Ui.SetField(form, "_dragEntry", panelOf("長髪").Tag);
+                Ui.Raise(panelOf("赤髪"), "OnDragDrop", new DragEventArgs(null, 0, 0, 0, DragDropEffects.Move, DragDropEffects.Move));
+                Assert.Equal(new[] { "長髪", "赤髪", "青髪", "笑顔2" }, Ui.Saved(form).Categories[1].Entries.Select(e => e.Label));
+
+                Ui.When("分類追加", dlg => { Ui.All(dlg).OfType<TextBox>().Single().Text = "服"; Ui.Click(dlg, "OK"); });
+                Ui.Click(form, "+ 分類追加");
+                Ui.When("名称変更", dlg => { Ui.All(dlg).OfType<TextBox>().Single().Text = "衣装"; Ui.Click(dlg, "OK"); });
+                Ui.Click(form, "✏ 名称変更");
+                Assert.Equal(new[] { "表情", "髪", "衣装" }, Ui.Saved(form).Categories.Select(c => c.Name));
+                Ui.Answer("確認", DialogResult.Yes);
+                Ui.Click(form, "× 分類削除");
+                Assert.Equal(new[] { "表情", "髪" }, Ui.Saved(form).Categories.Select(c => c.Name));
+            }
+            finally { Ui.Close(form); }
+        }
+
+        // 7. ツリーで分類を別の分類の上へドラッグすると並びが変わって保存される
+        [Fact]
+        public void TreeDrag_ReordersCategories()
+        {
+            var form = Ui.Open(Ui.TwoCategories);
+            try
+            {
+                var tree = Ui.Field<TreeView>(form, "_tree");
+                var face = tree.Nodes.Cast<TreeNode>().First(n => n.Text == "表情");
+                Ui.SetField(form, "_dragNode", tree.Nodes.Cast<TreeNode>().First(n => n.Text == "髪"));
+                var at = tree.PointToScreen(new Point(face.Bounds.X + 4, face.Bounds.Y + 4));
+                Ui.Raise(tree, "OnDragDrop", new DragEventArgs(null, 0, at.X, at.Y, DragDropEffects.Move, DragDropEffects.Move));
+                Assert.Equal(new[] { "髪", "表情" }, Ui.Saved(form).Categories.Select(c => c.Name));
+                Assert.Equal("髪", tree.SelectedNode.Text);
+            }
+            finally { Ui.Close(form); }
+        }
+
+        // 8. 単語の右クリック → 見るだけの窓（閉じるだけ）
+        [Fact]
+        public void RightClickWord_ShowsReadOnlyView()
+        {
+            var form = Ui.Open(Ui.TwoCategories);
+            try
+            {
+                Ui.Select(form, "髪");
+                bool readOnly = false, okEnabled = true;
+                Ui.When("単語の内容", dlg =>
+                {
+                    readOnly = Ui.All(dlg).OfType<TextBox>().All(t => t.ReadOnly);
+                    okEnabled = Ui.Find<Button>(dlg, "OK").Enabled;
+                    Ui.Click(dlg, "閉じる");
+                });
+                Ui.Raise(Ui.Find<Button>(form, "青髪"), "OnMouseUp", new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
+                Assert.True(readOnly);
+                Assert.False(okEnabled);
+            }
+            finally { Ui.Close(form); }
+        }
+
+        // 9. 🖼 サムネイル：読める最初の見本画像のタイル、.thumb にキャッシュ、大きさを選べる
+        [Fact]
+        public void ThumbnailMode_ShowsFirstReadableImage()
+        {
+            var form = Ui.Open(@"{""Categories"":[{""Name"":""絵"",""Entries"":[{""Label"":""夕日"",""Value"":""sunset"",""Images"":[""gone.png"",""pic.png""]}]}]}");
+            try
+            {
+                string dir = Path.Combine(Path.GetDirectoryName(Ui.Field<string>(form, "_dictPath")), "dict_images");
+                Directory.CreateDirectory(dir);
+                using (var bmp = new Bitmap(600, 300)) bmp.Save(Path.Combine(dir, "pic.png"));
+                Ui.Field<CheckBox>(form, "_chkThumb").Checked = true;
+                var pic = Ui.All(Ui.Field<FlowLayoutPanel>(form, "_wordPanel")).OfType<PictureBox>().Single();
+                Assert.Equal(new Size(256, 128), pic.Image.Size);
+                Assert.True(File.Exists(Path.Combine(dir, ".thumb", "pic.jpg")));
+                Assert.Equal(116, pic.Parent.Width);
+                Ui.Field<ComboBox>(form, "_cmbThumbSize").SelectedIndex = 3; // 特大
+                Assert.Equal(220, Ui.All(Ui.Field<FlowLayoutPanel>(form, "_wordPanel")).OfType<PictureBox>().Single().Parent.Width);
+            }
+            finally { Ui.Close(form); }
+        }
+
+        // 10. 🔖 横断ビュー：絞り込みなしなら確かめてから全件、タグ・キーワード・画像あり・解除・並べ替え・件数
+        [Fact]
+        public void CrossView_FiltersSortsAndCounts()
+        {
+            var form = Ui.Open(Ui.TwoCategories);
+            try
+            {
+                Ui.Select(form, "🔖 横断ビュー");
+                var count = Ui.Field<Label>(form, "_cwCount");
+                Assert.Contains("それでも全 5 語を表示する", Ui.Words(form));
+                Ui.Click(form, "それでも全 5 語を表示する");
+                Assert.Equal(new[] { "笑顔", "照れ", "赤髪", "青髪", "長髪" }, Ui.Words(form));
+
+                Ui.Field<ComboBox>(form, "_cwTag").SelectedItem = "顔";
+                Ui.Field<ComboBox>(form, "_cwSort").SelectedIndex = 2; // プロンプト順
+                Assert.Equal(new[] { "赤髪", "笑顔" }, Ui.Words(form));
+                Assert.Equal("表示 2 語 ／ 全 5 語", count.Text);
+
+                Ui.Click(Ui.Field<Panel>(form, "_crossBar"), "解除");
+                Assert.Contains("それでも全 5 語を表示する", Ui.Words(form));
+                var filter = Ui.Field<TextBox>(form, "_cwFilter");
+                filter.Text = "空色";
+                Ui.Key(filter, Keys.Return);
+                Assert.Equal(new[] { "青髪" }, Ui.Words(form));
+                filter.Text = "";
+                Ui.Field<CheckBox>(form, "_cwHasImg").Checked = true;
+                Assert.Equal(new[] { "青髪" }, Ui.Words(form));
+            }
+            finally { Ui.Close(form); }
+        }
+
+        // 13. ？ と F1 でショートカット一覧。F1・OK で閉じる。単語の窓でも F1
+        [Fact]
+        public void ShortcutHelp_OpensAndCloses()
+        {
+            var form = Ui.Open();
+            try
+            {
+                int shown = 0;
+                Ui.When("ショートカット一覧", f => { shown++; Ui.Key(f, Keys.F1); });
+                Ui.Click(form, "？");
+                Ui.When("ショートカット一覧", f => { shown++; Ui.Click(f, "OK"); });
+                Ui.Key(form, Keys.F1);
+                Ui.When("単語追加", dlg =>
+                {
+                    Ui.When("ショートカット一覧", f => { shown++; Ui.DialogKey(f, Keys.Escape); });
+                    Ui.Key(dlg, Keys.F1);
+                    Ui.Click(dlg, "キャンセル");
+                });
+                Ui.Key(form, Keys.Control | Keys.D);
+                Assert.Equal(3, shown);
+                Assert.Equal(1, Application.OpenForms.Count);
+            }
+            finally { Ui.Close(form); }
+        }
+
+        // 14. 窓の位置・大きさ、バッファの高さ、分類欄の幅、サムネイル、文字サイズ、ネタ帳の設定が次の起動で戻る
+        [Fact]
+        public void WindowSettings_RestoredAtNextStart()
+        {
+            var form = Ui.Open();
+            form.Bounds = new Rectangle(60, 40, 900, 700);
+            var main = Ui.Field<SplitContainer>(form, "_mainSplit");
+            main.SplitterDistance -= 50;
+            int bufH = main.Height - main.SplitterWidth - main.SplitterDistance;
+            Ui.Field<SplitContainer>(form, "_midSplit").SplitterDistance = 210;
+            Ui.Field<CheckBox>(form, "_chkThumb").Checked = true;
+            Ui.Field<ComboBox>(form, "_cmbThumbSize").SelectedIndex = 2;
+            Ui.Field<ComboBox>(form, "_cmbBufFont").SelectedItem = "12";
+            var memo = Ui.Field<MemoPanel>(form, "_memoPanel");
+            Ui.Field<ComboBox>(memo, "_cmbSort").SelectedIndex = 1;
+            Ui.Field<ComboBox>(memo, "_cmbTile").SelectedIndex = 3;
+            Ui.Field<ToolStripMenuItem[]>(memo, "_mnuReceiveItems")[2].PerformClick();
+            Ui.Close(form);
+
+            form = Ui.Open(keepSettings: true);
+            try
+            {
+                memo = Ui.Field<MemoPanel>(form, "_memoPanel");
+                Assert.Equal(new Rectangle(60, 40, 900, 700), form.Bounds);
+                var split = Ui.Field<SplitContainer>(form, "_mainSplit");
+                Assert.Equal(bufH, split.Height - split.SplitterWidth - split.SplitterDistance);
+                Assert.Equal(210, Ui.Field<SplitContainer>(form, "_midSplit").SplitterDistance);
+                Assert.True(Ui.Field<CheckBox>(form, "_chkThumb").Checked);
+                Assert.Equal(160, Ui.Field<int>(form, "_wordTileSize"));
+                Assert.Equal(12f, Ui.Field<TextBox>(form, "_txtBuffer").Font.Size);
+                Assert.Equal(1, memo.SortMode);
+                Assert.Equal(220, memo.TileSize);
+                Assert.Equal(MemoPanel.ReceiveAction.Background, memo.OnReceive);
+            }
+            finally { Ui.Close(form); }
+        }
+
+        // 15. バッファに文字が残っていると、閉じる前に尋ねる
+        [Fact]
+        public void Close_WithBufferText_Asks()
+        {
+            var form = Ui.Open();
+            Ui.Field<TextBox>(form, "_txtBuffer").Text = "smile";
+            Ui.Answer("確認", DialogResult.No);
+            form.Close();
+            Ui.Pump();
+            Assert.False(form.IsDisposed);
+            Ui.Answer("確認", DialogResult.Yes);
+            form.Close();
+            Ui.Pump();
+            Assert.True(form.IsDisposed);
+        }
     }
 }

@@ -5,7 +5,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -140,8 +139,7 @@ namespace PromptDictionary.Tests
                     Ui.Answer("ゴミ箱", DialogResult.Yes);
                     Ui.Click(dlg, "ゴミ箱を空にする");
                     Assert.Empty(list.Items);
-                    typeof(Form).GetMethod("ProcessDialogKey", BindingFlags.NonPublic | BindingFlags.Instance)
-                        .Invoke(dlg, new object[] { Keys.Escape });
+                    Ui.DialogKey(dlg, Keys.Escape);
                     closed = true;
                 });
                 Ui.Click(panel, "🗑 ゴミ箱 (3)");

@@ -50,7 +50,7 @@ namespace PromptDictionary.Tests
         public const string TwoCategories = @"{""Categories"":[
             {""Name"":""表情"",""Entries"":[{""Label"":""笑顔"",""Value"":""smile"",""Tags"":[""顔""]},{""Label"":""照れ"",""Value"":""blush""}]},
             {""Name"":""髪"",""Entries"":[{""Label"":""赤髪"",""Value"":""red hair"",""Tags"":[""色"",""顔""]},
-                {""Label"":""青髪"",""Value"":""blue hair"",""Note"":""空色"",""Tags"":[""色""]},{""Label"":""長髪"",""Value"":""long hair""}]}],
+                {""Label"":""青髪"",""Value"":""blue hair"",""Note"":""空色"",""Tags"":[""色""],""Images"":[""none.png""]},{""Label"":""長髪"",""Value"":""long hair""}]}],
             ""CommaMode"":""after""}";
 
         /// <summary>ツリーでその名前の項目を選ぶ</summary>
@@ -114,12 +114,20 @@ namespace PromptDictionary.Tests
 
         public static void Click(Control root, string text) => Find<Button>(root, text).PerformClick();
 
+        /// <summary>コントロールのイベントを起こす（OnClick・OnMouseUp・OnDragDrop など）。</summary>
+        public static void Raise(Control c, string onEvent, EventArgs e) =>
+            typeof(Control).GetMethod(onEvent, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { e.GetType() }, null)
+                .Invoke(c, new object[] { e });
+
         /// <summary>キーを押したことにする（KeyDown を起こす）。</summary>
-        public static void Key(Control c, Keys keys)
-        {
-            var m = typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance);
-            m.Invoke(c, new object[] { new KeyEventArgs(keys) });
-        }
+        public static void Key(Control c, Keys keys) => Raise(c, "OnKeyDown", new KeyEventArgs(keys));
+
+        /// <summary>Escape など、ダイアログのキー処理を通す。</summary>
+        public static void DialogKey(Form f, Keys keys) =>
+            typeof(Form).GetMethod("ProcessDialogKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, new object[] { keys });
+
+        public static void SetField(object o, string name, object value) =>
+            o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, value);
 
         /// <summary>
         /// 次に開く窓（ダイアログ・メッセージボックス）に、タイマーから答える。
