@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Windows.Forms;
 using Xunit;
@@ -62,6 +63,47 @@ namespace PromptDictionary.Tests
                 Ui.Answer("強調調整", DialogResult.OK, seen);
                 Assert.Equal("(smile:-0.5)", Emphasis(buffer, form, "(smile:-0.5)", 3, "強調 ＋"));
                 Assert.Contains("マイナス", seen[0]);
+            }
+            finally { Ui.Close(form); }
+        }
+
+        // 均等W化は各行に 1:: を付ける。1行だけなら断って、そのまま
+        [Fact]
+        public void EqualWildcard_Output_OneLineRefused()
+        {
+            var form = Ui.Open();
+            try
+            {
+                var buffer = Ui.Field<TextBox>(form, "_txtBuffer");
+                buffer.Text = "cat\r\n\r\ndog";
+                Ui.Click(form, "均等W化");
+                Assert.Equal("{\n1:: cat\n| 1:: dog\n}".Replace("\n", System.Environment.NewLine), buffer.Text);
+
+                var seen = new List<string>();
+                Ui.Answer("ワイルド化", DialogResult.OK, seen);
+                buffer.Text = "cat";
+                Ui.Click(form, "W化");
+                Assert.Equal("cat", buffer.Text);
+                Assert.Equal("ワイルド化には2行以上の内容が必要です。", seen.Single());
+            }
+            finally { Ui.Close(form); }
+        }
+
+        // 重複チェック：カンマと改行で語に分け、当たった登録は1回ずつ
+        [Fact]
+        public void DuplicateCheck_SplitsWords_ListsEachEntryOnce()
+        {
+            var form = Ui.Open(Ui.TwoCategories);
+            try
+            {
+                var lines = (List<string>)Ui.Call(form, "FindDuplicateLines", "red hair, smile\r\nhair,\nnothing");
+                Assert.Equal(new[]
+                {
+                    "赤髪  [red hair]  カテゴリ：髪",
+                    "笑顔  [smile]  カテゴリ：表情",
+                    "青髪  [blue hair]  カテゴリ：髪",
+                    "長髪  [long hair]  カテゴリ：髪",
+                }, lines);
             }
             finally { Ui.Close(form); }
         }
