@@ -219,7 +219,7 @@ namespace PromptDictionary
             }
 
             int btnY = clientH - 36;
-            var btnOk = new Button { Text = "OK", Location = new Point(158, btnY), Size = new Size(108, 28), Font = new Font("Meiryo UI", 8.5f), DialogResult = DialogResult.OK };
+            var btnOk = new Button { Text = "OK", Location = new Point(158, btnY), Size = new Size(108, 28), Font = new Font("Meiryo UI", 8.5f) };
             var btnCancel = new Button { Text = "キャンセル", Location = new Point(274, btnY), Size = new Size(80, 28), DialogResult = DialogResult.Cancel };
             Controls.Add(btnOk);
             Controls.Add(btnCancel);
@@ -228,7 +228,7 @@ namespace PromptDictionary
             if (allowContinue)
             {
                 // 許可された時だけ表示。OKと同じ確定処理をして Retry で閉じる。
-                btnContinue = new Button { Text = "続けて追加", Location = new Point(50, btnY), Size = new Size(100, 28), DialogResult = DialogResult.Retry, Font = new Font("Meiryo UI", 9f) };
+                btnContinue = new Button { Text = "続けて追加", Location = new Point(50, btnY), Size = new Size(100, 28), Font = new Font("Meiryo UI", 9f) };
                 Controls.Add(btnContinue);
             }
             // ボタンが他のコントロールに隠れないよう最前面にする
@@ -311,6 +311,7 @@ namespace PromptDictionary
                     foreach (var op in _origImages.Concat(_addedFiles).Distinct())
                         if (!_workImages.Contains(op)) _imgStore.Delete(op);
                 }
+                DialogResult = s == btnContinue ? DialogResult.Retry : DialogResult.OK;
             };
             btnOk.Click += onAccept;
             if (btnContinue != null) btnContinue.Click += onAccept;

@@ -208,18 +208,23 @@ namespace PromptDictionary.Tests
             {
                 var seen = new List<string>();
                 string header = null;
+                // 押すたびに窓の処理へ戻す（断ったのに閉じてしまうと、次の手が届かない）
                 Ui.When("単語追加", dlg =>
                 {
                     var boxes = Ui.All(dlg).OfType<TextBox>().ToList();
                     boxes[1].Text = "smile, open mouth";
                     Ui.Answer("", DialogResult.OK, seen);
                     Ui.Click(dlg, "OK");
-                    Assert.True(dlg.Visible);
-                    boxes[0].Text = "笑う";
-                    Ui.Click(dlg, "OK");
-                    Assert.True(dlg.Visible);
-                    header = Ui.All(dlg).OfType<ListBox>().Single().Items[0].ToString();
-                    Ui.Click(dlg, "OK");
+                    Ui.When(f => f == dlg, d1 =>
+                    {
+                        boxes[0].Text = "笑う";
+                        Ui.Click(dlg, "OK");
+                        Ui.When(f => f == dlg, d2 =>
+                        {
+                            header = Ui.All(dlg).OfType<ListBox>().Single().Items[0].ToString();
+                            Ui.Click(dlg, "OK");
+                        });
+                    });
                 });
                 Ui.Click(form, "＋ 単語追加");
                 Assert.Equal("表示名とプロンプトを両方入力してください。", seen.Single());
@@ -246,7 +251,11 @@ namespace PromptDictionary.Tests
                     Ui.All(dlg).OfType<ComboBox>().First().SelectedIndex = 1;
                     Ui.Click(dlg, "OK");
                 });
-                Ui.Raise(panelOf("笑顔").Controls.OfType<Label>().Single(), "OnClick", EventArgs.Empty);
+                // クリックと同じ順（押す・放す・クリック）で起こす。押しただけではドラッグを始めない
+                var smile = panelOf("笑顔").Controls.OfType<Label>().Single();
+                Ui.Raise(smile, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+                Ui.Raise(smile, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+                Ui.Raise(smile, "OnClick", EventArgs.Empty);
                 var saved = Ui.Saved(form);
                 Assert.Empty(saved.Categories[0].Entries);
                 Assert.Equal("笑顔2", saved.Categories[1].Entries[3].Label);
@@ -418,6 +427,9 @@ namespace PromptDictionary.Tests
                 Assert.Equal(1, memo.SortMode);
                 Assert.Equal(220, memo.TileSize);
                 Assert.Equal(MemoPanel.ReceiveAction.Background, memo.OnReceive);
+                // 仕切りを動かさずに閉じても、バッファの高さはそのまま残る
+                Ui.Close(form);
+                Assert.Equal(bufH, (int)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(Ui.BaseDir, "dict_window.json")))["BufH"]);
             }
             finally { Ui.Close(form); }
         }

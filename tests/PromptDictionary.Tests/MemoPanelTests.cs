@@ -313,12 +313,19 @@ namespace PromptDictionary.Tests
                 File.WriteAllBytes(file, Convert.FromBase64String(PngBase64()));
                 // Mono のクリップボードは画像そのものを同じプロセスへ返さないので、ファイルの一覧で貼る
                 Clipboard.SetFileDropList(new System.Collections.Specialized.StringCollection { file });
+                // メモの欄にいるときの Ctrl+V は文字の貼り付けで、画像は足さない。ツリーにいるときは画像を足す
+                Ui.Field<TextBox>(panel, "_txtComment").Focus();
+                Ui.Key(form, Keys.Control | Keys.V);
+                Assert.Empty(a.Images);
+                Ui.Field<TreeView>(form, "_tree").Focus();
+                Ui.Key(form, Keys.Control | Keys.V);
+                Assert.Single(a.Images);
                 Ui.Click(panel, "＋ 画像を貼り付け");
                 var flow = Ui.Field<FlowLayoutPanel>(panel, "_imgFlow");
                 Ui.Raise(flow, "OnDragDrop", new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { file }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
-                Assert.Equal(2, a.Images.Count);
+                Assert.Equal(3, a.Images.Count);
                 var thumbs = flow.Controls.OfType<PictureBox>().ToArray();
-                Assert.Equal(2, thumbs.Length);
+                Assert.Equal(3, thumbs.Length);
 
                 Ui.Raise(thumbs[1], "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 2, 2, 0));
                 Ui.Pump();
@@ -328,7 +335,7 @@ namespace PromptDictionary.Tests
                 string gone = store.ImagePath(a.Images[0]);
                 Ui.Answer("確認", DialogResult.Yes);
                 Ui.Raise(thumbs[0], "OnMouseUp", new MouseEventArgs(MouseButtons.Right, 1, 2, 2, 0));
-                Assert.Single(a.Images);
+                Assert.Equal(2, a.Images.Count);
                 Assert.False(File.Exists(gone));
             }
             finally { Ui.Close(form); }

@@ -289,9 +289,9 @@ namespace PromptDictionary
             _mainSplit.SizeChanged += (s, e) =>
             {
                 if (_bufHApplied || _mainSplit.Height < 220) return;
-                _bufHApplied = true;
                 ApplyBufferHeight(_bufH);
                 ApplyTreeWidth(_treeW);
+                _bufHApplied = true;
             };
 
             // ── ①設定行
@@ -774,7 +774,9 @@ namespace PromptDictionary
             else if (e.Control && e.KeyCode == Keys.V)
             {
                 // ネタ帳を見ているとき、クリップボードに画像があれば、ネタ帳へ貼り付ける。
-                if (ActiveControl is TextBox) return;
+                Control focused = ActiveControl;
+                while (focused is ContainerControl cc && cc.ActiveControl != null) focused = cc.ActiveControl;
+                if (focused is TextBox) return;
                 if (!IsMemoNode(_tree.SelectedNode) || _memoPanel == null) return;
                 bool img = false;
                 try { img = Clipboard.ContainsImage() || Clipboard.ContainsFileDropList(); } catch { }
@@ -1566,7 +1568,7 @@ namespace PromptDictionary
                         Cursor = Cursors.SizeAll,
                     };
                     lbl.Click += (s, e) => EditEntry(cat, entrySnap);
-                    lbl.MouseDown += (s, e) =>
+                    lbl.MouseMove += (s, e) =>
                     {
                         if (e.Button == MouseButtons.Left)
                         {
