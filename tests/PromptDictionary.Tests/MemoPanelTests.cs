@@ -47,7 +47,9 @@ namespace PromptDictionary.Tests
                     return new KeyValuePair<int, string>((int)r.StatusCode, await r.Content.ReadAsStringAsync());
                 }
             });
-            Ui.WaitFor(() => t.IsCompleted);
+            Ui.WaitFor(() => t.IsCompleted, 30000);
+            // 終わる前に Result で待つと、画面側へ Invoke する受信スレッドと互いに待って止まる
+            Assert.True(t.IsCompleted, "受信口が答えない");
             return t.Result;
         }
 
