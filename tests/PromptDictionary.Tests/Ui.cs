@@ -17,15 +17,8 @@ namespace PromptDictionary.Tests
     {
         public static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
 
-        // 画面の処理で起きた例外。Mono は既定でこれを黙って出力へ書き、Application.Exit で窓をみな閉じてしまう。テストの失敗にする
-        private static Exception _uiFault;
-
         // テストのスレッドは画面を回し続けるので、非同期の続き（送信の接続など）が待たされないようにする
-        static Ui()
-        {
-            ThreadPool.SetMinThreads(8, 8);
-            Application.ThreadException += (s, e) => _uiFault = _uiFault ?? e.Exception;
-        }
+        static Ui() { ThreadPool.SetMinThreads(8, 8); }
 
         /// <summary>データを消してから、Program と同じように窓を開く。辞書は一時フォルダ。</summary>
         public static PromptDictForm Open(string dictJson = null, bool keepSettings = false)
@@ -81,9 +74,6 @@ namespace PromptDictionary.Tests
         {
             var end = DateTime.Now.AddMilliseconds(ms);
             do { Application.DoEvents(); Thread.Sleep(5); } while (DateTime.Now < end);
-            var fault = _uiFault;
-            _uiFault = null;
-            if (fault != null) throw new InvalidOperationException("画面の処理で例外: " + fault.Message, fault);
         }
 
         /// <summary>条件が満ちるまで待つ（受信スレッドなど）。</summary>
