@@ -807,7 +807,8 @@ namespace PromptDictionary
         /// <summary>各タイルの先頭の画像を別スレッドで1枚ずつ読む（UIを固めない）</summary>
         void StartThumbLoad(int gen, List<MemoItem> items)
         {
-            var work = items.Where(i => i.Images != null && i.Images.Count > 0).ToList();
+            // 画像の一覧は画面側で写しておく（読む間に貼り付け・削除で変わっても困らないように）
+            var work = items.Where(i => i.Images != null && i.Images.Count > 0).Select(i => (item: i, images: i.Images.ToArray())).ToList();
             if (work.Count == 0) return;
             try
             {
@@ -830,11 +831,11 @@ namespace PromptDictionary
             }
             var th = new Thread(() =>
             {
-                foreach (var item in work)
+                foreach (var (item, images) in work)
                 {
                     if (gen != _listGeneration) return;
                     Image img = null;
-                    foreach (string fn in item.Images)
+                    foreach (string fn in images)
                     {
                         try { img = _thumbs.Get(fn); }
                         catch { }
@@ -1265,7 +1266,11 @@ namespace PromptDictionary
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("画像を貼り付けられませんでした: " + ex.Message, "画像を貼り付け", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             MessageBox.Show("クリップボードに画像がありません。", "画像を貼り付け",
                 MessageBoxButtons.OK, MessageBoxIcon.Information);
         }

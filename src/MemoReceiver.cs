@@ -10,6 +10,7 @@ namespace PromptDictionary
     /// <summary>
     /// ブラウザの拡張機能から送られたネタを受け取る口（http://127.0.0.1:51889/ へ JSON を POST）。
     /// 受け取った中身は callback へ渡し、null なら 200、文字列が返れば 400 でその文を返す。
+    /// ブラウザのページ（Origin が拡張機能でないもの）から届いたものは callback へ渡さず断る。
     /// ポートが使えないときは受け取らないだけで、本体はそのまま動く。
     /// </summary>
     public class MemoReceiver : IDisposable
@@ -70,7 +71,9 @@ namespace PromptDictionary
                 using (var r = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
                     body = r.ReadToEnd();
                 var p = JsonConvert.DeserializeObject<Payload>(body);
-                err = p == null ? "送られた内容が空です" : _onAdd(p);
+                string origin = ctx.Request.Headers["Origin"];
+                err = origin != null && !origin.Contains("-extension://") ? "拡張機能からでないので受け取りません"
+                    : p == null ? "送られた内容が空です" : _onAdd(p);
             }
             catch (JsonException)
             {

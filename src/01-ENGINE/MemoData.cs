@@ -271,6 +271,7 @@ namespace PromptDictionary
         public List<MemoItem> Items => _book.Items; // 表示用一覧
 
         private readonly Random _rnd = new Random();
+        private bool _readFailed; // 読めなかった memo.json は、最初の Save の前に別名で残す
 
         public MemoStore(string baseDir)
         {
@@ -280,7 +281,7 @@ namespace PromptDictionary
             Load();
         }
 
-        // ---- 永続化（壊れていれば空で起動。壊れたJSONはそのまま最初の Save で上書き）----
+        // ---- 永続化（読めなければ空で起動。読めなかったファイルは最初の Save の前に .bak として残す）----
         public void Load()
         {
             try
@@ -298,7 +299,7 @@ namespace PromptDictionary
                     return;
                 }
             }
-            catch { /* 壊れたJSONは空で起動 */ }
+            catch { _readFailed = true; /* 読めなければ空で起動 */ }
             _book = new MemoBook();
         }
 
@@ -306,6 +307,9 @@ namespace PromptDictionary
         {
             try
             {
+                if (_readFailed && File.Exists(JsonPath))
+                    File.Copy(JsonPath, JsonPath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak");
+                _readFailed = false;
                 File.WriteAllText(JsonPath,
                     JsonConvert.SerializeObject(_book, Formatting.Indented),
                     Encoding.UTF8);

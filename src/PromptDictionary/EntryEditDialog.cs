@@ -473,7 +473,11 @@ namespace PromptDictionary
                     if (n > 0) { RefreshImages(); return; }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("画像を貼り付けられませんでした: " + ex.Message, "見本画像", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             MessageBox.Show("クリップボードに画像がありません。", "見本画像", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 

@@ -41,6 +41,20 @@ namespace PromptDictionary.Tests
             Assert.Equal(Path.Combine(Ui.BaseDir, "dictionary.json"), path);
             Assert.Equal("表情", cat);
             Assert.Equal(new[] { "笑顔", "照れ", "目を閉じる" }, words);
+
+            // 読めない辞書は知らせて見本で始め、最初の保存の前に .bak として残す
+            var seen = new List<string>();
+            Ui.Answer("辞書", DialogResult.OK, seen);
+            var form = Ui.Open("{ broken");
+            try
+            {
+                Assert.StartsWith("辞書ファイルを読めなかった", seen.Single());
+                Ui.Field<ComboBox>(form, "_cmbComma").SelectedIndex = 2;
+                Assert.Equal("none", Ui.Saved(form).CommaMode);
+                string dir = Path.GetDirectoryName(Ui.Field<string>(form, "_dictPath"));
+                Assert.Equal("{ broken", File.ReadAllText(Directory.GetFiles(dir, "dictionary.json.*.bak").Single()));
+            }
+            finally { Ui.Close(form); }
         }
 
         // 16. ホイールはフォームのどこでも単語一覧を回す。検索候補の上では回さない

@@ -36,12 +36,13 @@ namespace PromptDictionary.Tests
                 "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 2, 2, 0));
 
         // 受信口へ POST する（返事を待つ間も画面側を回す）
-        internal static KeyValuePair<int, string> Post(string json)
+        internal static KeyValuePair<int, string> Post(string json, string origin = null)
         {
             var t = Task.Run(async () =>
             {
                 using (var http = new HttpClient())
                 {
+                    if (origin != null) http.DefaultRequestHeaders.Add("Origin", origin);
                     var r = await http.PostAsync("http://127.0.0.1:" + MemoReceiver.PORT + "/",
                         new StringContent(json, Encoding.UTF8, "application/json"));
                     return new KeyValuePair<int, string>((int)r.StatusCode, await r.Content.ReadAsStringAsync());
@@ -200,11 +201,12 @@ namespace PromptDictionary.Tests
                 Assert.Equal("画像を読み取れませんでした", Post("{\"text\":\"x\",\"image\":\"%%%\"}").Value);
                 Assert.Equal("追加先のネタがありません", Post("{\"mode\":\"append-image\",\"image\":\"" + PngBase64() + "\"}").Value);
                 Assert.Equal("送るものがありません", Post("{\"url\":\"https://example.com/\"}").Value);
+                Assert.Equal("拡張機能からでないので受け取りません", Post("{\"text\":\"x\"}", "https://example.com").Value);
                 Assert.Empty(Store(form).Items);
                 Assert.False(Directory.Exists(Store(form).ImageDir));
 
                 Ui.Field<MemoPanel>(form, "_memoPanel").OnReceive = MemoPanel.ReceiveAction.Background;
-                Assert.Equal(200, Post("{\"text\":\"裏で\"}").Key);
+                Assert.Equal(200, Post("{\"text\":\"裏で\"}", "chrome-extension://abcdefgh").Key);
                 Assert.Single(Store(form).Items);
                 Assert.Equal("表情", Ui.Field<TreeView>(form, "_tree").SelectedNode.Text);
                 Assert.Equal("裏で", Tiles(OpenMemo(form)).Single().Text);

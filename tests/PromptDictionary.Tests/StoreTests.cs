@@ -79,7 +79,7 @@ namespace PromptDictionary.Tests
         }
 
         [Fact]
-        public void BrokenMemoJson_StartsEmpty()
+        public void BrokenMemoJson_StartsEmpty_KeepsItAsBak()
         {
             string dir = NewDir();
             File.WriteAllText(Path.Combine(dir, "memo.json"), "{ broken");
@@ -87,6 +87,7 @@ namespace PromptDictionary.Tests
             Assert.Empty(store.Items);
             store.Import("new");
             Assert.Single(new MemoStore(dir).Items);
+            Assert.Equal("{ broken", File.ReadAllText(Directory.GetFiles(dir, "memo.json.*.bak").Single()));
         }
 
         [Fact]

@@ -63,6 +63,7 @@ namespace PromptDictionary
 
         private DictionaryData _data = new DictionaryData();
         private readonly string _dictPath;
+        private bool _dictReadFailed; // 読めなかった辞書ファイルは、最初の保存の前に別名で残す
         private readonly ToolTip _sharedToolTip = new ToolTip();
         private TreeView _tree;
         private FlowLayoutPanel _wordPanel;
@@ -199,7 +200,12 @@ namespace PromptDictionary
                     return;
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                _dictReadFailed = true;
+                MessageBox.Show("辞書ファイルを読めなかったので、見本の辞書で始めます。\r\n元のファイルは最初の保存のときに .bak として残します。\r\n" + ex.Message,
+                    "辞書", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
 
             _data = new DictionaryData();
             var cat0 = new DictCategory("表情");
@@ -211,8 +217,17 @@ namespace PromptDictionary
 
         private void SaveData()
         {
-            try { File.WriteAllText(_dictPath, JsonConvert.SerializeObject(_data, Formatting.Indented), Encoding.UTF8); }
-            catch { }
+            try
+            {
+                if (_dictReadFailed && File.Exists(_dictPath))
+                    File.Copy(_dictPath, _dictPath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak");
+                _dictReadFailed = false;
+                File.WriteAllText(_dictPath, JsonConvert.SerializeObject(_data, Formatting.Indented), Encoding.UTF8);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("辞書を保存できませんでした: " + ex.Message, "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         // ══════════════════════════════════════════════════════
