@@ -44,15 +44,15 @@ namespace PromptDictionary
         public bool FocusPrompt { get; set; }
 
         // ── 複数見本画像 ─────────────────────────────────────────
-        public System.Collections.Generic.List<string> EntryImages { get; private set; } = new System.Collections.Generic.List<string>();
-        public System.Collections.Generic.List<string> EntryTags { get; private set; } = new System.Collections.Generic.List<string>();
+        public List<string> EntryImages { get; private set; } = new List<string>();
+        public List<string> EntryTags { get; private set; } = new List<string>();
         private int _dupTipIndex = -1;
 
         // 確定時に「参照から外れた既存ファイル」だけを削除するので、開いた時点のと
         // 後から貼り付けたものを覚えておく
-        private readonly System.Collections.Generic.List<string> _origImages = new System.Collections.Generic.List<string>();
-        private readonly System.Collections.Generic.List<string> _workImages = new System.Collections.Generic.List<string>();
-        private readonly System.Collections.Generic.List<string> _addedFiles = new System.Collections.Generic.List<string>();
+        private readonly List<string> _origImages = new List<string>();
+        private readonly List<string> _workImages = new List<string>();
+        private readonly List<string> _addedFiles = new List<string>();
 
         public EntryEditDialog(string title, string label, string value, string note, List<DictCategory> categories, DictCategory currentCategory, ImageFolder imgStore = null, IEnumerable<string> images = null, bool allowContinue = false, string tags = null, IEnumerable<string> allTags = null, bool readOnly = false)
         {
@@ -305,7 +305,7 @@ namespace PromptDictionary
                 EntryTags = temp.Tags;
                 // 見本画像を確定（複数も可）。開いた時点のものと貼り付けたもののうち、
                 // どれにも入っていないもの（＝今回の編集で外されたもの）を消す
-                EntryImages = new System.Collections.Generic.List<string>(_workImages);
+                EntryImages = new List<string>(_workImages);
                 if (_imgStore != null)
                 {
                     foreach (var op in _origImages.Concat(_addedFiles).Distinct())

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -164,7 +165,7 @@ namespace PromptDictionary
         // ══════════════════════════════════════════════════════
         // データ ロード／セーブ
         // ══════════════════════════════════════════════════════
-        private static PromptDictionary.PromptDictForm.WindowPos LoadSavedPos()
+        private static WindowPos LoadSavedPos()
         {
             try
             {
@@ -194,8 +195,8 @@ namespace PromptDictionary
                     foreach (var cat in _data.Categories)
                         foreach (var e in cat.Entries)
                         {
-                            if (e.Images == null) e.Images = new System.Collections.Generic.List<string>();
-                            if (e.Tags == null) e.Tags = new System.Collections.Generic.List<string>();
+                            if (e.Images == null) e.Images = new List<string>();
+                            if (e.Tags == null) e.Tags = new List<string>();
                         }
                     return;
                 }
@@ -1121,9 +1122,9 @@ namespace PromptDictionary
         }
 
         // 表示名かプロンプトに検索語を含む単語を、分類名つきで集める。
-        private System.Collections.Generic.List<SearchHit> FindHits(string q)
+        private List<SearchHit> FindHits(string q)
         {
-            var results = new System.Collections.Generic.List<SearchHit>();
+            var results = new List<SearchHit>();
             foreach (var cat in _data.Categories)
                 foreach (var entry in cat.Entries)
                     if ((entry.Label ?? "").IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0
@@ -1210,7 +1211,7 @@ namespace PromptDictionary
         private static bool IsCrossNode(TreeNode n) => n != null && (n.Tag as string) == CROSS_NODE_TAG;
 
         // 辞書に入っているタグを集める。
-        private System.Collections.Generic.List<string> AllWordTags()
+        private List<string> AllWordTags()
         {
             return _data.Categories.SelectMany(c => c.Entries).Where(e => e.Tags != null).SelectMany(e => e.Tags)
                 .Where(t => !string.IsNullOrWhiteSpace(t)).Select(t => t.Trim())
@@ -1270,9 +1271,9 @@ namespace PromptDictionary
         }
 
         // 条件に合う単語を、分類への帰属つきで並べる
-        private System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<DictCategory, DictEntry>> CrossItems()
+        private List<KeyValuePair<DictCategory, DictEntry>> CrossItems()
         {
-            var all = _data.Categories.SelectMany(c => c.Entries.Select(e => new System.Collections.Generic.KeyValuePair<DictCategory, DictEntry>(c, e)));
+            var all = _data.Categories.SelectMany(c => c.Entries.Select(e => new KeyValuePair<DictCategory, DictEntry>(c, e)));
             if (_cwHasImg != null && _cwHasImg.Checked)
                 all = all.Where(p => p.Value.Images != null && p.Value.Images.Count > 0);
             string tag = _cwTag != null && _cwTag.SelectedIndex > 0 ? _cwTag.SelectedItem as string : null;
@@ -1416,7 +1417,7 @@ namespace PromptDictionary
 
             // ネタ帳から登録するときは、そのネタの画像を辞書の画像フォルダ（dict_images）へ写しておく。
             string note = string.Join("\r\n", new[] { item.Comment, item.Url }.Where(x => !string.IsNullOrWhiteSpace(x)));
-            var movedImages = new System.Collections.Generic.List<string>();
+            var movedImages = new List<string>();
             foreach (var f in item.Images)
             {
                 string moved = _dictImages.CopyFrom(_memo.Images, f);
@@ -1520,7 +1521,7 @@ namespace PromptDictionary
 
                 int col = 0;
                 FlowLayoutPanel row = null;
-                var rows = new System.Collections.Generic.List<FlowLayoutPanel>();
+                var rows = new List<FlowLayoutPanel>();
                 for (int i = 0; i < cat.Entries.Count; i++)
                 {
                     var entry = cat.Entries[i];
@@ -1619,7 +1620,7 @@ namespace PromptDictionary
                 {
                     // 見本画像のタイルを、一覧の幅に入るだけ一行に並べる
                     int perRow = Math.Max(1, (_wordScroll.ClientSize.Width - 10) / (_wordTileSize + 4));
-                    var rows = new System.Collections.Generic.List<FlowLayoutPanel>();
+                    var rows = new List<FlowLayoutPanel>();
                     FlowLayoutPanel row = null;
                     int col = 0;
                     foreach (var entry in cat.Entries)
@@ -1634,7 +1635,7 @@ namespace PromptDictionary
                 else
                 {
                     // 単語ボタンを並べる
-                    var rows = new System.Collections.Generic.List<FlowLayoutPanel>();
+                    var rows = new List<FlowLayoutPanel>();
                     FlowLayoutPanel row = null;
                     int col = 0;
                     foreach (var entry in cat.Entries)
@@ -1729,7 +1730,7 @@ namespace PromptDictionary
                 int perRow = _thumbMode
                     ? Math.Max(1, (_wordScroll.ClientSize.Width - WORDS_PER_ROW) / (_wordTileSize + 4))
                     : WORDS_PER_ROW;
-                var rows = new System.Collections.Generic.List<FlowLayoutPanel>();
+                var rows = new List<FlowLayoutPanel>();
                 FlowLayoutPanel row = null;
                 int col = 0;
                 foreach (var kv in items)
@@ -2059,17 +2060,17 @@ namespace PromptDictionary
         }
 
         // 入力欄の文を、カンマと改行で区切った単語に分ける
-        private static System.Collections.Generic.IEnumerable<string> SplitPromptWords(string value)
+        private static IEnumerable<string> SplitPromptWords(string value)
         {
             return (value ?? "").Split(new[] { ',', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(w => w.Trim()).Where(w => w.Length > 0);
         }
 
         // 入力欄の文に出る単語のうち、すでに辞書にあるものを見つける（登録ごとに1件に絞る）
-        private System.Collections.Generic.List<string> FindDuplicateLines(string value)
+        private List<string> FindDuplicateLines(string value)
         {
-            var hitEntries = new System.Collections.Generic.HashSet<DictEntry>();
-            var lines = new System.Collections.Generic.List<string>();
+            var hitEntries = new HashSet<DictEntry>();
+            var lines = new List<string>();
             foreach (var w in SplitPromptWords(value))
             {
                 foreach (var h in FindHits(w))
