@@ -509,7 +509,6 @@ namespace PromptDictionary
                 string path = _imgStore.PathOf(file);
                 var thumb = ImageFolder.LoadUnlocked(path);
                 if (thumb == null) continue;  // 読めないファイルは表示しない
-                string captured = file;
                 var pb = new PictureBox
                 {
                     Size = new Size(92, 92), Margin = new Padding(3),
@@ -525,7 +524,7 @@ namespace PromptDictionary
                         if (_readOnly) return;
                         if (MessageBox.Show("この見本画像を外しますか？", "確認",
                             MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-                        _workImages.Remove(captured);
+                        _workImages.Remove(file);
                         RefreshImages();
                     }
                 };

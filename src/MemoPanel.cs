@@ -103,11 +103,10 @@ namespace PromptDictionary
             get { return _tileSize; }
             set
             {
-                int v = value;
-                if (Array.IndexOf(TILE_SIZES, v) < 0) return;
-                if (v == _tileSize) return;
-                _tileSize = v;
-                if (_cmbTile != null) _cmbTile.SelectedIndex = Array.IndexOf(TILE_SIZES, v);
+                if (Array.IndexOf(TILE_SIZES, value) < 0) return;
+                if (value == _tileSize) return;
+                _tileSize = value;
+                if (_cmbTile != null) _cmbTile.SelectedIndex = Array.IndexOf(TILE_SIZES, value);
                 if (_listBuilt) RefreshList();
             }
         }
@@ -612,7 +611,7 @@ namespace PromptDictionary
         {
             if (_btnReceive == null) return;
             bool act = _receiveAction == ReceiveAction.RaiseAndShow;
-            _btnReceive.Text = (_receiveAction == ReceiveAction.RaiseAndShow) ? "⬆ 受信で前面"
+            _btnReceive.Text = act ? "⬆ 受信で前面"
                              : _receiveAction == ReceiveAction.ShowBehind ? "受信でネタ帳表示"
                              : "受信しても裏のまま";
             _btnReceive.BackColor = act ? Color.FromArgb(200, 230, 200)
@@ -842,20 +841,18 @@ namespace PromptDictionary
                         if (img != null) break;
                     }
                     if (img == null) continue;
-                    var captured = item;
-                    var loaded = img;
                     try
                     {
-                        if (marshal.IsDisposed || !marshal.IsHandleCreated) { loaded.Dispose(); return; }
+                        if (marshal.IsDisposed || !marshal.IsHandleCreated) { img.Dispose(); return; }
                         marshal.BeginInvoke((Action)(() =>
                         {
-                            if (gen != _listGeneration) { loaded.Dispose(); return; }
-                            ApplyThumb(captured, loaded);
+                            if (gen != _listGeneration) { img.Dispose(); return; }
+                            ApplyThumb(item, img);
                         }));
                     }
                     catch
                     {
-                        loaded.Dispose();
+                        img.Dispose();
                         return;
                     }
                 }
@@ -1165,7 +1162,6 @@ namespace PromptDictionary
                 string path = _store.ImagePath(name);
                 var img = ImageFolder.LoadUnlocked(path);
                 if (img == null) continue; // 読めない画像は出さない
-                var capturedName = name;
                 var pb = new PictureBox
                 {
                     Size = new Size(ThumbSize(), ThumbSize()), Margin = new Padding(3),
@@ -1176,7 +1172,7 @@ namespace PromptDictionary
                 pb.MouseUp += (s, e) =>
                 {
                     if (e.Button == MouseButtons.Left) EntryImageViewer.Show(this, path);
-                    else if (e.Button == MouseButtons.Right) DeleteImage(capturedName);
+                    else if (e.Button == MouseButtons.Right) DeleteImage(name);
                 };
                 _tips.SetToolTip(pb, "クリックで拡大 / 右クリックで削除");
                 _imgFlow.Controls.Add(pb);

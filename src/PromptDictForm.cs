@@ -1532,7 +1532,6 @@ namespace PromptDictionary
                         rows.Add(row);
                         col = 0;
                     }
-                    var entrySnap = entry;
                     var pnl = new Panel
                     {
                         Size = new Size(202, 34),
@@ -1546,9 +1545,9 @@ namespace PromptDictionary
                     {
                         if (e.Button == MouseButtons.Left)
                         {
-                            _dragEntry = entrySnap;
+                            _dragEntry = entry;
                             _dragEntryCat = cat;
-                            (s as Panel).DoDragDrop(entrySnap, DragDropEffects.Move);
+                            (s as Panel).DoDragDrop(entry, DragDropEffects.Move);
                         }
                     };
                     pnl.DragEnter += (s, e) =>
@@ -1563,9 +1562,9 @@ namespace PromptDictionary
                     pnl.DragDrop += (s, e) =>
                     {
                         (s as Panel).BackColor = SystemColors.Control;
-                        if (_dragEntry == null || _dragEntry == entrySnap) return;
+                        if (_dragEntry == null || _dragEntry == entry) return;
                         int fromIdx = cat.Entries.IndexOf(_dragEntry);
-                        int toIdx = cat.Entries.IndexOf(entrySnap);
+                        int toIdx = cat.Entries.IndexOf(entry);
                         if (fromIdx < 0 || toIdx < 0) return;
                         cat.Entries.RemoveAt(fromIdx);
                         cat.Entries.Insert(toIdx, _dragEntry);
@@ -1583,14 +1582,14 @@ namespace PromptDictionary
                         TextAlign = ContentAlignment.MiddleLeft,
                         Cursor = Cursors.SizeAll,
                     };
-                    lbl.Click += (s, e) => EditEntry(cat, entrySnap);
+                    lbl.Click += (s, e) => EditEntry(cat, entry);
                     lbl.MouseMove += (s, e) =>
                     {
                         if (e.Button == MouseButtons.Left)
                         {
-                            _dragEntry = entrySnap;
+                            _dragEntry = entry;
                             _dragEntryCat = cat;
-                            pnl.DoDragDrop(entrySnap, DragDropEffects.Move);
+                            pnl.DoDragDrop(entry, DragDropEffects.Move);
                         }
                     };
                     pnl.Controls.Add(lbl);
@@ -1605,7 +1604,7 @@ namespace PromptDictionary
                         ForeColor = Color.Red,
                     };
                     btnDel.FlatAppearance.BorderSize = 0;
-                    btnDel.Click += (s, e) => { cat.Entries.Remove(entrySnap); SaveData(); RefreshWords(true); };
+                    btnDel.Click += (s, e) => { cat.Entries.Remove(entry); SaveData(); RefreshWords(true); };
                     pnl.Controls.Add(btnDel);
 
                     row.Controls.Add(pnl);
@@ -1642,10 +1641,9 @@ namespace PromptDictionary
                     {
                         if (col == 0 || col >= WORDS_PER_ROW) { row = MakeRow(); row.SuspendLayout(); rows.Add(row); col = 0; }
                         bool hasImages = entry.Images != null && entry.Images.Count > 0;
-                        var entrySnap = entry;
                         var btn = new Button
                         {
-                            Text = entrySnap.Label,
+                            Text = entry.Label,
                             Size = new Size(170, 30),
                             Margin = new Padding(2),
                             Font = new Font("Meiryo UI", 8.5f),
@@ -1653,15 +1651,15 @@ namespace PromptDictionary
                             FlatStyle = FlatStyle.Flat,
                         };
                         btn.FlatAppearance.BorderColor = hasImages ? Color.FromArgb(220, 185, 110) : Color.FromArgb(160, 180, 220);
-                        string tip = string.IsNullOrEmpty(entrySnap.Note) ? entrySnap.Value : entrySnap.Value + "\n" + entrySnap.Note;
+                        string tip = string.IsNullOrEmpty(entry.Note) ? entry.Value : entry.Value + "\n" + entry.Note;
                         if (hasImages) tip += "\n（右クリックで見本画像 " + entry.Images.Count + " 枚）";
                         _sharedToolTip.SetToolTip(btn, tip);
                         btn.Click += (s, e) =>
                         {
-                            AppendToBuffer(entrySnap.Value);
+                            AppendToBuffer(entry.Value);
                             _txtBuffer.Focus();
                         };
-                        btn.MouseUp += (s, e) => { if (e.Button == MouseButtons.Right) ShowEntryView(cat, entrySnap); };
+                        btn.MouseUp += (s, e) => { if (e.Button == MouseButtons.Right) ShowEntryView(cat, entry); };
                         row.Controls.Add(btn);
                         col++;
                     }
@@ -1767,10 +1765,9 @@ namespace PromptDictionary
                     if (entry.Tags != null && entry.Tags.Count > 0) tip += "\nタグ: " + entry.TagText();
                     if (_editMode) tip = "クリックで編集\n" + tip;
                     _sharedToolTip.SetToolTip(btn, tip);
-                    var ownCat = own;
                     btn.Click += (s, e) =>
                     {
-                        if (_editMode) { EditEntry(ownCat, entry); return; }
+                        if (_editMode) { EditEntry(own, entry); return; }
                         AppendToBuffer(entry.Value);
                         _txtBuffer.Focus();
                     };
