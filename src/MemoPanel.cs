@@ -983,7 +983,7 @@ namespace PromptDictionary
             HighlightSelectedTile();
         }
 
-        // ---- 編集状態（スプリント3） ----
+        // ---- 編集状態 ----
 
         /// <summary>選択中のメモを実際に編集したときだけ印を付ける（読み込み中は無視）</summary>
         void MarkDirty()
@@ -1059,7 +1059,7 @@ namespace PromptDictionary
             StartThumbLoad(_listGeneration, new List<MemoItem> { item });
         }
 
-        // ---- 取り込み（スプリント3） ----
+        // ---- 取り込み ----
 
         void DoImport()
         {
@@ -1081,7 +1081,7 @@ namespace PromptDictionary
             }
         }
 
-        // ---- ガチャ（スプリント3） ----
+        // ---- ガチャ ----
 
         void DrawOne()
         {
@@ -1146,7 +1146,7 @@ namespace PromptDictionary
             if (wasCur) ShowItem(_store.Draw(null, _visible));
         }
 
-        // ---- 画像（スプリント4） ----
+        // ---- 画像 ----
 
         void RefreshThumbnails()
         {
