@@ -155,7 +155,7 @@ namespace PromptDictionary
             // 同名サムネ（.thumb/同basename.jpg）も掃除
             try
             {
-                var jpg = Path.Combine(Dir, ".thumb", Path.GetFileNameWithoutExtension(fileName) + ".jpg");
+                var jpg = Path.Combine(Dir, ThumbCache.DIR_NAME, Path.GetFileNameWithoutExtension(fileName) + ".jpg");
                 if (File.Exists(jpg)) File.Delete(jpg);
             }
             catch { }
@@ -192,8 +192,8 @@ namespace PromptDictionary
 
         public string PathFor(string fileName)
         {
-            var base1 = Path.GetFileNameWithoutExtension(fileName ?? "");
-            return Path.Combine(_dir, base1 + ".jpg");
+            var baseName = Path.GetFileNameWithoutExtension(fileName ?? "");
+            return Path.Combine(_dir, baseName + ".jpg");
         }
 
         public Image Get(string fileName)

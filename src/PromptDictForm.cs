@@ -721,20 +721,20 @@ namespace PromptDictionary
 
             bufPanel.Resize += (s, e) =>
             {
-                int btnEditW = bufPanel.ClientSize.Width;
-                int btnEditH = bufPanel.ClientSize.Height;
-                _txtBuffer.Width = btnEditW - 190;
-                _txtBuffer.Height = Math.Max(40, btnEditH - 40);
+                int panelW = bufPanel.ClientSize.Width;
+                int panelH = bufPanel.ClientSize.Height;
+                _txtBuffer.Width = panelW - 190;
+                _txtBuffer.Height = Math.Max(40, panelH - 40);
                 int btnY = 26;
-                btnWildcard.Location = new Point(btnEditW - 170, btnY);
-                btnWildcardEqual.Location = new Point(btnEditW - 86, btnY);
-                btnEmUp.Location = new Point(btnEditW - 170, btnY + 32);
-                btnEmDown.Location = new Point(btnEditW - 86, btnY + 32);
-                btnUndo.Location = new Point(btnEditW - 170, btnY + 64);
-                _btnClear.Location = new Point(btnEditW - 86, btnY + 64);
-                _btnSend.Location = new Point(btnEditW - 170, btnY + 96);
-                lblBufFont.Location = new Point(btnEditW - 170, btnY + 132);
-                _cmbBufFont.Location = new Point(btnEditW - 100, btnY + 128);
+                btnWildcard.Location = new Point(panelW - 170, btnY);
+                btnWildcardEqual.Location = new Point(panelW - 86, btnY);
+                btnEmUp.Location = new Point(panelW - 170, btnY + 32);
+                btnEmDown.Location = new Point(panelW - 86, btnY + 32);
+                btnUndo.Location = new Point(panelW - 170, btnY + 64);
+                _btnClear.Location = new Point(panelW - 86, btnY + 64);
+                _btnSend.Location = new Point(panelW - 170, btnY + 96);
+                lblBufFont.Location = new Point(panelW - 170, btnY + 132);
+                _cmbBufFont.Location = new Point(panelW - 100, btnY + 128);
             };
 
             _mainSplit.Panel2.Controls.Add(bufPanel);
@@ -1013,18 +1013,18 @@ namespace PromptDictionary
             }
 
             string breakPrefix = "";
-            string core2 = trimmed;
+            string core = trimmed;
             var breakMatch = Regex.Match(trimmed, @"^(BREAK\s+)(.+)$", RegexOptions.IgnoreCase);
             if (breakMatch.Success)
             {
                 breakPrefix = breakMatch.Groups[1].Value;
-                core2 = breakMatch.Groups[2].Value.Trim();
+                core = breakMatch.Groups[2].Value.Trim();
             }
 
-            if (string.IsNullOrEmpty(core2)) return;
+            if (string.IsNullOrEmpty(core)) return;
 
             string newCoreText;
-            var loraMatch = Regex.Match(core2, @"^<(lora:[^:>]+)(?::(-?\d+(?:\.\d+)?))?>\s*$", RegexOptions.IgnoreCase);
+            var loraMatch = Regex.Match(core, @"^<(lora:[^:>]+)(?::(-?\d+(?:\.\d+)?))?>\s*$", RegexOptions.IgnoreCase);
             if (loraMatch.Success)
             {
                 string name = loraMatch.Groups[1].Value;
@@ -1036,7 +1036,7 @@ namespace PromptDictionary
             }
             else
             {
-                var emphMatch = Regex.Match(core2, @"^\((.+):\s*(-?\d+(?:\.\d+)?)\)$");
+                var emphMatch = Regex.Match(core, @"^\((.+):\s*(-?\d+(?:\.\d+)?)\)$");
                 if (emphMatch.Success)
                 {
                     string word = emphMatch.Groups[1].Value;
@@ -1057,7 +1057,7 @@ namespace PromptDictionary
                 else
                 {
                     decimal emph = Math.Round(1.0m + delta, 1);
-                    newCoreText = "(" + core2 + ":" + emph.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + ")";
+                    newCoreText = "(" + core + ":" + emph.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + ")";
                 }
             }
 
@@ -1417,20 +1417,20 @@ namespace PromptDictionary
 
             // ネタ帳から登録するときは、そのネタの画像を辞書の画像フォルダ（dict_images）へ写しておく。
             string note = string.Join("\r\n", new[] { item.Comment, item.Url }.Where(x => !string.IsNullOrWhiteSpace(x)));
-            var movedImages = new List<string>();
+            var copiedImages = new List<string>();
             foreach (var f in item.Images)
             {
-                string moved = _dictImages.CopyFrom(_memo.Images, f);
-                if (moved != null) movedImages.Add(moved);
+                string copied = _dictImages.CopyFrom(_memo.Images, f);
+                if (copied != null) copiedImages.Add(copied);
             }
 
-            using (var dlg = new EntryEditDialog("ネタ帳から辞書に登録", "", item.SingleLineText(), note, _data.Categories, _data.Categories[0], _dictImages, movedImages, false, item.TagText(), AllWordTags()))
+            using (var dlg = new EntryEditDialog("ネタ帳から辞書に登録", "", item.SingleLineText(), note, _data.Categories, _data.Categories[0], _dictImages, copiedImages, false, item.TagText(), AllWordTags()))
             {
                 dlg.DuplicateCheck = FindDuplicateLines;
                 if (dlg.ShowDialog(this) != DialogResult.OK)
                 {
                     // 登録しなかったときは、写しておいた画像を消す
-                    foreach (var f in movedImages) _dictImages.Delete(f);
+                    foreach (var f in copiedImages) _dictImages.Delete(f);
                     return false;
                 }
                 var target = dlg.SelectedCategory ?? _data.Categories[0];
@@ -1726,7 +1726,7 @@ namespace PromptDictionary
                 _wordScroll.SuspendLayout();
                 ClearWordPanel();
                 int perRow = _thumbMode
-                    ? Math.Max(1, (_wordScroll.ClientSize.Width - WORDS_PER_ROW) / (_wordTileSize + 4))
+                    ? Math.Max(1, (_wordScroll.ClientSize.Width - 10) / (_wordTileSize + 4))
                     : WORDS_PER_ROW;
                 var rows = new List<FlowLayoutPanel>();
                 FlowLayoutPanel row = null;
@@ -2102,7 +2102,7 @@ namespace PromptDictionary
                         anyAdded = true;
                         SaveData();
                         if (result == DialogResult.OK) break;
-                        // Retry (📷見本画像をつける): 保存済み。ダイアログを再表示
+                        // Retry（続けて追加）: 保存済み。ダイアログを再表示
                     }
                     else break;
                 }
